@@ -23,7 +23,7 @@ for (int printed = -1; !stop.IsCompleted; Thread.Sleep(1000 / 60))
     if ((int)Time.time == printed) { continue; }
     printed = (int)Time.time;
     RawImage vignette = HuginFlight.overlay.transform.Find("Vignette").GetComponent<RawImage>();
-    Console.WriteLine($"t={printed}s canvas enabled {HuginFlight.overlay.GetComponent<Canvas>().enabled}, RGBA tint "
+    Console.WriteLine($"t={printed}s canvas {(HuginFlight.overlay.GetComponent<Canvas>().enabled ? "enabled" : "disabled")}, RGBA tint "
         + $"{Rgba(HuginFlight.tint)}, vignette {Rgba(vignette)}, feathers {Rgba(HuginFlight.feathers)}\n"
         + $"  vignette texture {Texture(vignette)}, feathers texture {Texture(HuginFlight.feathers)}");
 }
