@@ -1,6 +1,4 @@
-// The start: plays the loader and the game for the plug-in. PoV loads first, the plug-in is
-// added to a GameObject, then about 60 frames a second run in real time, flying all along,
-// and the overlay is printed once a second. A line or the end of input ends it.
+// The start: plays the loader and the game, flying all along, until a line or the end of input.
 using System;
 using System.Diagnostics;
 using System.Threading;
