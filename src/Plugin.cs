@@ -207,7 +207,7 @@ namespace PoVHuginSight
                     float r = Mathf.Sqrt(nx * nx + ny * ny) / 1.4142f; // 0 centre, 1 corner
                     // For the vignette, inner = 0.45 leaves r ≤ 0.45 fully clear, and alpha rises
                     // smoothly to 1 at the corners.
-                    float a = Mathf.SmoothStep(inner, 1f, r);
+                    float a = Mathf.SmoothStep(0f, 1f, (r - inner) / (1f - inner));
                     if (noise)
                     {
                         float angle = Mathf.Atan2(ny, nx);

@@ -1,5 +1,4 @@
-// Each job of the plug-in, loaded once as the loader does, in a game folder of its own. The
-// tests run one at a time, and each starts from the cfg as loading wrote it.
+// The plug-in's jobs, loaded once as the loader does; each test starts from the cfg loading wrote.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -62,6 +61,10 @@ public sealed class PluginTests(Loaded game) : IClassFixture<Loaded>
         AssertColour(Vignette, 0f, 1f, 0f, 1f); // 0.8 x 1.5, clamped
         AssertColour(HuginFlight.feathers, 0f, 0f, 1f, 0.3f);
         AssertColour(HuginFlight.tint, 1f, 0f, 0f, 64 / 255f * (0.06f + 0.02f * Mathf.Sin(Time.time * 1.3f)) / 0.07f * 1.5f);
+        // The rings are clear at the centre and painted at the corner.
+        Color32[] vignette = ((Texture2D)Vignette.texture).GetPixels32(), feathers = ((Texture2D)HuginFlight.feathers.texture).GetPixels32();
+        Assert.Equal((0, 0, 255), (vignette[128 * 256 + 128].a, feathers[128 * 256 + 128].a, vignette[0].a));
+        Assert.InRange(feathers[0].a, 140, 255);
     }
 
     [Fact]
