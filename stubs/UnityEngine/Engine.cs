@@ -128,6 +128,7 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
+            _pixels = new Color32[width * height];
         }
 
         public void SetPixels32(Color32[] colors) => _pixels = (Color32[])colors.Clone();
