@@ -82,11 +82,11 @@ namespace PoVHuginSight
 
             // Every lookup is null-guarded, so a missing type leaves all four results null and the
             // check below rejects them.
-            Type fly = AccessTools.TypeByName("PassiveTree.HuginFlight");
-            MethodInfo update = fly != null ? AccessTools.Method(fly, "UpdateOverlay") : null;
-            FieldInfo overlayField = fly != null ? AccessTools.Field(fly, "overlay") : null;
-            FieldInfo featherField = fly != null ? AccessTools.Field(fly, "feathers") : null;
-            FieldInfo tintField = fly != null ? AccessTools.Field(fly, "tint") : null;
+            Type huginFlight = AccessTools.TypeByName("PassiveTree.HuginFlight");
+            MethodInfo update = huginFlight != null ? AccessTools.Method(huginFlight, "UpdateOverlay") : null;
+            FieldInfo overlayField = huginFlight != null ? AccessTools.Field(huginFlight, "overlay") : null;
+            FieldInfo featherField = huginFlight != null ? AccessTools.Field(huginFlight, "feathers") : null;
+            FieldInfo tintField = huginFlight != null ? AccessTools.Field(huginFlight, "tint") : null;
             // A null field makes its FieldType comparison true, so a missing field and a field of
             // the wrong type are both rejected.
             if (update == null || overlayField?.FieldType != typeof(GameObject)
@@ -156,15 +156,15 @@ namespace PoVHuginSight
             if (!_enabled.Value) { return; }
 
             float k = _intensity.Value;
-            Image tintRect = _tintImage();
-            if (tintRect != null)
+            Image tintImage = _tintImage();
+            if (tintImage != null)
             {
                 Color t = _tint.Value;
                 // With the default alpha 0.07 and k = 1, this gives 0.07 × (0.04 to 0.08) / 0.07,
                 // so the alpha swings between 0.04 and 0.08. At k = 3 it reaches 0.24. Clamp01
                 // caps large products at 1.
                 t.a = Mathf.Clamp01(t.a * (0.06f + 0.02f * Mathf.Sin(Time.time * 1.3f)) / PovTintAlpha * k);
-                tintRect.color = t;
+                tintImage.color = t;
             }
             Paint(_vignetteImage, _vignette.Value, k);
             Paint(_featherImage(), _feathers.Value, k);
