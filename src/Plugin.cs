@@ -35,7 +35,7 @@ namespace PoVHuginSight
         /// </summary>
         private const float PovTintAlpha = 0.07f; // the alpha the colour filter rests at in PoV
 
-        private static readonly Color PovTint = new Color(0.35f, 0.42f, 0.95f, 0.07f);
+        private static readonly Color PovTint = new Color(0.35f, 0.42f, 0.95f, PovTintAlpha);
         private static readonly Color PovVignette = new Color(0.03f, 0.02f, 0.08f, 0.92f);
         private static readonly Color PovFeathers = new Color(0.30f, 0.26f, 0.55f, 0.55f);
 
