@@ -105,8 +105,8 @@ namespace PoVHuginSight
 
             // The watcher only sets a flag, because Config.Reload is left to Update on the main
             // thread.
-            _watcher = new FileSystemWatcher(System.IO.Path.GetDirectoryName(Config.ConfigFilePath),
-                System.IO.Path.GetFileName(Config.ConfigFilePath))
+            _watcher = new FileSystemWatcher(Path.GetDirectoryName(Config.ConfigFilePath),
+                Path.GetFileName(Config.ConfigFilePath))
             {
                 NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size,
                 EnableRaisingEvents = true
@@ -123,7 +123,7 @@ namespace PoVHuginSight
             // An IOException sets the flag again, so the reload is retried each frame until the
             // file can be read.
             try { Config.Reload(); }
-            catch (System.IO.IOException) { _reload = true; } // mid-write; try again next frame
+            catch (IOException) { _reload = true; } // mid-write; try again next frame
         }
 
         private void OnDestroy()
