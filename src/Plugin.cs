@@ -123,7 +123,7 @@ namespace PoVHuginSight
             // An IOException sets the flag again, so the reload is retried each frame until the
             // file can be read.
             try { Config.Reload(); }
-            catch (IOException) { _reload = true; } // mid-write; try again next frame
+            catch (IOException) { _reload = true; }
         }
 
         private void OnDestroy()
@@ -204,7 +204,7 @@ namespace PoVHuginSight
                     float ny = (y + 0.5f) / size * 2f - 1f;
                     // Dividing by √2 puts the corners at r ≈ 1 and the edge midpoints at about
                     // 0.71.
-                    float r = Mathf.Sqrt(nx * nx + ny * ny) / 1.4142f; // 0 centre, 1 corner
+                    float r = Mathf.Sqrt(nx * nx + ny * ny) / 1.4142f;
                     // For the vignette, inner = 0.45 leaves r ≤ 0.45 fully clear, and alpha rises
                     // smoothly to 1 at the corners.
                     float a = Mathf.SmoothStep(0f, 1f, (r - inner) / (1f - inner));
